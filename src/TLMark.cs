@@ -1,0 +1,128 @@
+using System;
+
+namespace Ixdalin.VideoSDK.Timeline
+{
+    /// <summary>
+    /// A typed, annotated time interval. Alarm-recording types are widened on both sides by a
+    /// shared pre-event margin.
+    /// </summary>
+    public class TLMark : IMark
+    {
+        ITimeInterval interval;
+        MarkTypes type;
+        string text;
+       
+        // MS950 15886 Cable Manager Playback - memory goes up fast when open archive;
+        ulong m_startUTCMsec2000Offset;
+        ulong m_endUTCMsec2000Offset;
+
+        private delegate void PreEventOffsetChangedEvent();
+        private static event PreEventOffsetChangedEvent PreEventOffsetChanged;
+        /// <summary>
+        /// One margin for all marks. Each mark copies it into m_preEventOffset only when it
+        /// changes.
+        /// </summary>
+        static ulong s_preEventOffset;
+        ulong m_preEventOffset;
+
+        private bool m_startOffseNotInit = true;
+        private bool m_endOffseNotInit = true;
+        public TLMark(MarkTypes type, ITimeInterval interval)
+        {
+            this.Init(type, interval, null);
+        }
+        public TLMark(MarkTypes type, ITimeInterval interval, string additionInfo)
+        {
+            this.Init(type, interval, null);
+        }
+        private void Init(MarkTypes type, ITimeInterval interval, string additionInfo)
+        {
+            this.interval = interval;
+            this.type = type;
+            this.text = additionInfo;
+            TLMark.PreEventOffsetChanged += new PreEventOffsetChangedEvent(TLMark_PreEventOffsetChanged);
+        }
+        public ITimeInterval TimeInterval
+        {
+            get { return interval; }
+            set { interval = value; }
+        }
+        public MarkTypes Type
+        {
+            get { return type; }
+            set { type = value; }
+        }
+        public string Text
+        {
+            get { return text; }
+            set { text = value; }
+        }
+
+        /// <summary>
+        /// Notifies only on a real change; every subscribed mark then recomputes its widened
+        /// bounds.
+        /// </summary>
+        internal static ulong PreEventOffset 
+        {
+            set
+            {
+                if (s_preEventOffset != value)
+                {
+                    s_preEventOffset = value;
+
+                    if (PreEventOffsetChanged != null)
+                        PreEventOffsetChanged();
+                }
+            }
+        }
+
+        /// <summary>
+        /// Alarm types take the new margin and drop their cached bounds. A mark created after the
+        /// last change keeps a margin of 0 until the next change.
+        /// </summary>
+        void TLMark_PreEventOffsetChanged()
+        {
+            if (this.type == MarkTypes.MotionRecording ||
+                this.type == MarkTypes.VideoLossRecording ||
+                this.type == MarkTypes.InputAlarmRecording)
+            {
+                m_preEventOffset = s_preEventOffset;
+                m_startOffseNotInit = true;
+                m_endOffseNotInit = true;
+            }
+            else
+            {
+                m_preEventOffset = 0;
+            }
+        }
+
+        /// <summary>
+        /// Cached on first read. Start 10000 ms with margin 3000 gives 7000; end 20000 gives 23000.
+        /// </summary>
+        public ulong StartUTCMsec2000Offset
+        {
+            get
+            {
+                if (m_startOffseNotInit == true)
+                {
+                    m_startOffseNotInit = false;
+                    m_startUTCMsec2000Offset = this.TimeInterval.StartUTCMsec2000 - m_preEventOffset;
+                }
+                return m_startUTCMsec2000Offset;
+            }
+        }
+        public ulong EndUTCMsec2000Offset
+        {
+            get 
+            {
+                if (m_endOffseNotInit == true)
+                {
+                    m_endOffseNotInit = false;
+                    m_endUTCMsec2000Offset = this.TimeInterval.EndUTCMsec2000 + m_preEventOffset;
+                }
+                return m_endUTCMsec2000Offset;
+            }
+        }
+
+    }
+}
