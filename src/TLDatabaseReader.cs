@@ -473,7 +473,7 @@ namespace Ixdalin.VideoSDK.Timeline
             // GetRawData fills this unmanaged buffer. The bytes must be copied out before
             // FreeHGlobal, after which the pointer is no longer valid.
             IntPtr impointerReturn = Marshal.AllocHGlobal(byteCount);
-            Result.GetRawData(impointerReturn.ToInt32(), byteCount);
+            Result.GetRawData(impointerReturn, byteCount);
             Marshal.Copy(impointerReturn, array, 0, byteCount);
             Marshal.FreeHGlobal(impointerReturn);
 

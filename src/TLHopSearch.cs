@@ -3,7 +3,6 @@ using System.Collections.Generic;
 
 using Ixdalin.VideoSDK.MediaDatabase;
 using Ixdalin.VideoSDK.GCALib;
-using Ixdalin.GCASDK.Common;
 
 namespace Ixdalin.VideoSDK.Timeline
 {
@@ -88,7 +87,15 @@ namespace Ixdalin.VideoSDK.Timeline
         {
             set
             {
+                if (s_playbackController != null)
+                {
+                    s_playbackController.PlaybackTime -= new PlaybackTimeEventHandler(s_playbackController_PlaybackTimeAll);
+                }
                 s_playbackController = value;
+                if (value != null)
+                {
+                    value.PlaybackTime += new PlaybackTimeEventHandler(s_playbackController_PlaybackTimeAll);
+                }
             }
         }
 
@@ -280,6 +287,8 @@ namespace Ixdalin.VideoSDK.Timeline
                     // marks in the sorted setter overrides the ones UpdateRange chose.
                     HopBuffer = m_hopBufferNew;
                     HopBufferSorted = m_hopBufferSortedNew;
+                    lock (m_ssTimeSliceLock)
+                        m_ssTimeSliceFinished = true;
                     if (HopSearchFinished != null)
                     {
                         HopSearchFinished();

@@ -529,7 +529,7 @@ namespace Ixdalin.VideoSDK.Timeline
 				//threshold: find marks in a specific time span
 
 				TLMarkCollection markCollection = new TLMarkCollection();
-				TLItemCollection colTest = this.m_tlArea.TLItmes;
+				TLItemCollection colTest = this.m_tlArea.Timelines;
 				for (int i = 0; i < colTest.Count; i++)
 				{
 					TLItem tItem = (TLItem)colTest[i];
