@@ -49,6 +49,7 @@ namespace Ixdalin.VideoSDK.Timeline
 
 			this.tlArea = tlArea;
 			this.Width = 150;
+			this.BackColor = appearance.CameraAreaBackColor;
 
 			this.SetStyle(ControlStyles.UserPaint
 				| ControlStyles.AllPaintingInWmPaint

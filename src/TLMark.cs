@@ -19,8 +19,8 @@ namespace Ixdalin.VideoSDK.Timeline
         private delegate void PreEventOffsetChangedEvent();
         private static event PreEventOffsetChangedEvent PreEventOffsetChanged;
         /// <summary>
-        /// One margin for all marks. Each mark copies it into m_preEventOffset only when it
-        /// changes.
+        /// One margin for all marks. Each mark copies it into m_preEventOffset when it is made and
+        /// when the margin changes.
         /// </summary>
         static ulong s_preEventOffset;
         ulong m_preEventOffset;
@@ -33,7 +33,7 @@ namespace Ixdalin.VideoSDK.Timeline
         }
         public TLMark(MarkTypes type, ITimeInterval interval, string additionInfo)
         {
-            this.Init(type, interval, null);
+            this.Init(type, interval, additionInfo);
         }
         private void Init(MarkTypes type, ITimeInterval interval, string additionInfo)
         {
@@ -41,6 +41,7 @@ namespace Ixdalin.VideoSDK.Timeline
             this.type = type;
             this.text = additionInfo;
             TLMark.PreEventOffsetChanged += new PreEventOffsetChangedEvent(TLMark_PreEventOffsetChanged);
+            TLMark_PreEventOffsetChanged();
         }
         public ITimeInterval TimeInterval
         {
@@ -77,8 +78,7 @@ namespace Ixdalin.VideoSDK.Timeline
         }
 
         /// <summary>
-        /// Alarm types take the new margin and drop their cached bounds. A mark created after the
-        /// last change keeps a margin of 0 until the next change.
+        /// Alarm types take the new margin and drop their cached bounds.
         /// </summary>
         void TLMark_PreEventOffsetChanged()
         {

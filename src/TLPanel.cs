@@ -1258,12 +1258,12 @@ namespace Ixdalin.VideoSDK.Timeline
             {
                 return m_preEventOffset;
             }
-            // Also written to a static on TLMark, so the offset applies to all panels. A negative
-            // value wraps to a very large ulong.
+            // Also written, in milliseconds, to a static on TLMark, so the offset applies to all
+            // panels. A negative value wraps to a very large ulong.
             set
             {
                 m_preEventOffset = value;
-                TLMark.PreEventOffset = (ulong)value;
+                TLMark.PreEventOffset = (ulong)value * 1000;
             }
         }
 
