@@ -240,13 +240,15 @@ namespace Ixdalin.VideoSDK.Timeline.Tests
             TextWriter error = Console.Error;
             StringWriter log = new StringWriter();
             Console.SetError(log);
+            TLTrack track = null;
             try
             {
-                new TLTrack(new FailingDatabase(), 1);
+                track = new TLTrack(new FailingDatabase(), 1);
             }
             finally
             {
                 Console.SetError(error);
+                track.DatabaseReader.Dispose();
             }
             Assert.Contains("TLDatabaseReader", log.ToString());
             Assert.Contains("no database here", log.ToString());
