@@ -463,6 +463,12 @@ namespace Ixdalin.VideoSDK.Timeline
             {
                 m_selecting = false;
                 m_selectionEnd = m_scale.toTime(Math.Max(0, Math.Min(Width, e.X)));
+                if (m_selectionEnd < m_selectionStart)
+                {
+                    DateTime earlier = m_selectionEnd;
+                    m_selectionEnd = m_selectionStart;
+                    m_selectionStart = earlier;
+                }
                 Invalidate();
                 bool wasEmpty = m_selectionStartBefore == m_selectionEndBefore;
                 bool isEmpty = m_selectionStart == m_selectionEnd;

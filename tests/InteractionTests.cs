@@ -110,7 +110,9 @@ namespace Ixdalin.VideoSDK.Timeline.Tests
                 TLDatabaseReader reader = (line.Tracks[0] as TLTrack).DatabaseReader;
                 int right = host.Area.Width - 2, left = 2, bar = host.Area.Height - 2;
 
-                host.Panel.SelectedTimeRange = new TimeInterval64(T0, T0.AddHours(1));
+                // The range is dragged from right to left.
+                Host.Mouse(host.Area, "OnMouseDown", MouseButtons.Left, host.X(T0.AddMinutes(55)), host.RowY(0));
+                Host.Mouse(host.Area, "OnMouseUp", MouseButtons.Left, host.X(T0.AddMinutes(5)), host.RowY(0));
                 host.Panel.StartSearch(MarkTypes.MotionRecording | MarkTypes.InputAlarmRecording | MarkTypes.VideoLossRecording, true);
                 Host.Pump(() => reader.Progress == 100 && Host.Same(Color.LimeGreen, Host.Render(host.Area).GetPixel(right, bar)));
                 List<MarkTypes> found = new List<MarkTypes>();
