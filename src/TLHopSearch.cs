@@ -121,9 +121,9 @@ namespace Ixdalin.VideoSDK.Timeline
                     posmTickDiff = m_posmTickLastSearch - value.Ticks;
                 else
                     posmTickDiff = value.Ticks - m_posmTickLastSearch;
-                // 300,000,000 ticks is 30 seconds; any move closer than that to the last searched
-                // position never starts a new search.
-                if (posmTickDiff < 300000000) return;
+                // 300,000,000 ticks is 30 seconds; a move closer than that to the last searched
+                // position starts a new search only while a filter change is pending.
+                if (posmTickDiff < 300000000 && !m_ssTimeSliceUpdateFilters) return;
    
                 // Skips the search when the position lies inside the window between the first and
                 // last buffered marks, where a side that returned no results counts as covered,

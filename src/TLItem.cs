@@ -165,7 +165,7 @@ namespace Ixdalin.VideoSDK.Timeline
 
             // The search is started on a one-shot timer thread, so the zoom handler returns at
             // once and does not wait for every reader.
-            StartSearchHelper searchHelper = new StartSearchHelper(this.lines, searchintervalHopSearch, searchinterval, this.Rect.Width);
+            StartSearchHelper searchHelper = new StartSearchHelper(this.lines, searchinterval, searchintervalHopSearch, this.Rect.Width);
             searchHelper.Interval = 1;
             searchHelper.Elapsed += new System.Timers.ElapsedEventHandler(searchHelper_Elapsed);
             searchHelper.Start();
@@ -273,7 +273,7 @@ namespace Ixdalin.VideoSDK.Timeline
             r.Y += r.Height;
             r.Height = this.tlArea.TLAppearanceProvider.TimelineItemHeightValue;
             r.Y += r.Height;
-            r.Height = this.tlArea.TLAppearanceProvider.TimelineItemHeightValue;
+            r.Height = this.tlArea.TLAppearanceProvider.TimelineItemMarginValue;
             g.FillRectangle(this.tlArea.TLAppearanceProvider.TimelineAreaBackGroudBrush,r);            
 
             // draw no recording

@@ -16,11 +16,9 @@ namespace Ixdalin.VideoSDK.Timeline
         ulong m_startUTCMsec2000Offset;
         ulong m_endUTCMsec2000Offset;
 
-        private delegate void PreEventOffsetChangedEvent();
-        private static event PreEventOffsetChangedEvent PreEventOffsetChanged;
         /// <summary>
         /// One margin for all marks. Each mark copies it into m_preEventOffset when it is made and
-        /// when the margin changes.
+        /// when it reads its widened bounds after the margin changed.
         /// </summary>
         static ulong s_preEventOffset;
         ulong m_preEventOffset;
@@ -40,7 +38,6 @@ namespace Ixdalin.VideoSDK.Timeline
             this.interval = interval;
             this.type = type;
             this.text = additionInfo;
-            TLMark.PreEventOffsetChanged += new PreEventOffsetChangedEvent(TLMark_PreEventOffsetChanged);
             TLMark_PreEventOffsetChanged();
         }
         public ITimeInterval TimeInterval
@@ -60,20 +57,13 @@ namespace Ixdalin.VideoSDK.Timeline
         }
 
         /// <summary>
-        /// Notifies only on a real change; every subscribed mark then recomputes its widened
-        /// bounds.
+        /// Each mark takes a changed margin on the next read of its widened bounds.
         /// </summary>
         internal static ulong PreEventOffset 
         {
             set
             {
-                if (s_preEventOffset != value)
-                {
-                    s_preEventOffset = value;
-
-                    if (PreEventOffsetChanged != null)
-                        PreEventOffsetChanged();
-                }
+                s_preEventOffset = value;
             }
         }
 
@@ -103,6 +93,8 @@ namespace Ixdalin.VideoSDK.Timeline
         {
             get
             {
+                if (m_preEventOffset != s_preEventOffset)
+                    TLMark_PreEventOffsetChanged();
                 if (m_startOffseNotInit == true)
                 {
                     m_startOffseNotInit = false;
@@ -115,6 +107,8 @@ namespace Ixdalin.VideoSDK.Timeline
         {
             get 
             {
+                if (m_preEventOffset != s_preEventOffset)
+                    TLMark_PreEventOffsetChanged();
                 if (m_endOffseNotInit == true)
                 {
                     m_endOffseNotInit = false;

@@ -102,7 +102,8 @@ namespace Ixdalin.VideoSDK.Timeline
                         tmpList.Add(list[i]);
                     }
                 }
-                this.list = tmpList;
+                list.Clear();
+                list.AddRange(tmpList);
             }
 
             if (this.DataChanged != null)

@@ -506,12 +506,12 @@ namespace Ixdalin.VideoSDK.Timeline
                 mousePos = Control.MousePosition;
 
                 // At the left limit the camera column collapses to width 0 and the timeline fills
-                // the panel.
+                // the panel beside the splitter.
                 if (splitterOffset - mouseOffset.X + mousePos.X <= 0)
                 {
                     splitter.Location = new Point(0, splitter.Location.Y);
                     cArea.Size = new Size(0, cArea.Height);
-                    tlArea.Size = new Size(Width, Height);
+                    tlArea.Size = new Size(Width - splitter.Width, Height);
                     tlArea.Location = new Point(cArea.Width + splitter.Width, 0);
                 }
                 else if (splitterOffset - mouseOffset.X + mousePos.X + splitter.Width > Width)

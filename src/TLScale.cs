@@ -300,6 +300,8 @@ namespace Ixdalin.VideoSDK.Timeline
 				m_tlArea.MouseMove -= new MouseEventHandler(this.TLArea_MouseMove);
 				ContextMenu.Popup -= new System.EventHandler(this.ContextMenu_Popup);
 				m_animationTimer.Tick -= new EventHandler(m_animationTimer_Tick);
+				m_animationTimer.Dispose();
+				m_toolTip.Dispose();
 
 				// The retry timer is created lazily in Position, so it may not exist yet.
 				if (m_setPosRetryTimer != null)
@@ -891,6 +893,8 @@ namespace Ixdalin.VideoSDK.Timeline
 			{
 				Range = zoomTimeInterval;
 			}
+			else
+				return;
 
 			if(m_zoomFactorChangedHandler != null)
 			{

@@ -42,6 +42,7 @@ namespace Ixdalin.VideoSDK.Timeline
         {
             if (disposing)
             {
+                m_tlAppearance.AppearanceChanged -= new TLAppearance.AppearanceChangedEvent(m_tlAppearance_AppearanceChanged);
                 if (components != null)
                 {
                     components.Dispose();
@@ -82,8 +83,8 @@ namespace Ixdalin.VideoSDK.Timeline
                 if (Width > 2)
                 {
                     Graphics g = e.Graphics;
-                    Pen whitePen = new Pen(Color.White);
-                    Pen blackPen = new Pen(Color.Black);
+                    Pen whitePen = Pens.White;
+                    Pen blackPen = Pens.Black;
 
                     // Black right and bottom edges with white left and top edges give a raised
                     // bevel; the white lines stop one pixel short so they do not overwrite the

@@ -88,6 +88,11 @@ namespace Ixdalin.VideoSDK.Timeline.Tests
                 System.Threading.Thread.Sleep(300);
                 Assert.Equal(1, finished);
                 Assert.Same(sorted, hop.HopBufferSorted);
+
+                // Alarms switched on search again at once, the position unmoved.
+                hop.SearchAlarms = true;
+                Host.Pump(() => finished == 2);
+                Assert.Equal(6, hop.HopBuffer.Count);
             }
             finally
             {
@@ -112,12 +117,29 @@ namespace Ixdalin.VideoSDK.Timeline.Tests
                     Assert.Equal(interval.EndUTCMsec2000 + 5000, motion.EndUTCMsec2000Offset);
                     Assert.Equal(interval.StartUTCMsec2000, bookmark.StartUTCMsec2000Offset);
                     Assert.Equal("Gate", bookmark.Text);
+
+                    host.Panel.PreEventOffset = 2;
+                    Assert.Equal(interval.EndUTCMsec2000 + 2000, motion.EndUTCMsec2000Offset);
+                    // A mark nothing holds any more is collected.
+                    Assert.Contains(MadeMarks(), mark => !mark.IsAlive);
                 }
                 finally
                 {
                     host.Panel.PreEventOffset = 0;
                 }
             }
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static List<WeakReference> MadeMarks()
+        {
+            List<WeakReference> marks = new List<WeakReference>();
+            for (int i = 0; i < 100; i++)
+                marks.Add(new WeakReference(new TLMark(MarkTypes.MotionRecording, new TimeInterval64(T0, T0))));
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            GC.Collect();
+            return marks;
         }
     }
 }

@@ -40,6 +40,11 @@ namespace Ixdalin.VideoSDK.Timeline.Tests
                 host.Panel.TimelineSearchFilter = MarkTypes.MotionRecording;
                 Assert.True(Host.Same(none, Host.Render(host.Area).GetPixel(host.X(T0.AddMinutes(10)), host.RowY(0))));
 
+                // A selection reaching past the shown range widens the next search to take it in.
+                host.Panel.SelectedTimeRange = new TimeInterval64(T0.AddHours(-3), T0.AddMinutes(10));
+                host.Panel.Zoom = new TimeInterval64(T0, T0.AddMinutes(30));
+                Host.Pump(() => reader.Range.begin == T0.AddHours(-3));
+
                 int secondRowY = host.RowY(1);
                 host.Panel.Lines.Remove(first);
                 Assert.Equal(1, host.Area.Timelines.Count);
@@ -69,6 +74,17 @@ namespace Ixdalin.VideoSDK.Timeline.Tests
                 rows = Host.Render(host.Area);
                 Assert.True(Host.Same(Color.LightGray, rows.GetPixel(host.X(T0.AddMinutes(15)), host.RowY(0))));
                 Assert.True(Host.Same(Color.Blue, rows.GetPixel(host.X(T0.AddMinutes(40)), host.RowTop(0) + 1)));
+
+                // Marks of one kind removed while another thread adds marks: no added mark is lost.
+                System.Threading.Thread adder = new System.Threading.Thread(delegate()
+                {
+                    for (int i = 0; i < 20000; i++)
+                        line.Marks.Add(new TLMark(MarkTypes.Bookmark, new TimeInterval64(T0, T0)));
+                });
+                adder.Start();
+                while (adder.IsAlive)
+                    line.Marks.Remove(MarkTypes.MotionRecording);
+                Assert.Equal(20001, line.Marks.Count);
             }
         }
 
@@ -131,6 +147,13 @@ namespace Ixdalin.VideoSDK.Timeline.Tests
 
                 // The range animates to its target.
                 Host.Pump(() => host.Area.Range.Length == TimeSpan.FromHours(1));
+
+                // A factor zoom under 8 s is refused, and no listener hears of it.
+                bool told = false;
+                host.Scale.ZoomFactorChanged += delegate { told = true; };
+                host.Scale.Zoom(1000d);
+                Assert.Equal(TimeSpan.FromHours(1), host.Scale.Range.Length);
+                Assert.False(told);
             }
         }
 
