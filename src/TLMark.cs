@@ -38,7 +38,7 @@ namespace Ixdalin.VideoSDK.Timeline
             this.interval = interval;
             this.type = type;
             this.text = additionInfo;
-            TLMark_PreEventOffsetChanged();
+            TakePreEventOffset();
         }
         public ITimeInterval TimeInterval
         {
@@ -70,7 +70,7 @@ namespace Ixdalin.VideoSDK.Timeline
         /// <summary>
         /// Alarm types take the new margin and drop their cached bounds.
         /// </summary>
-        void TLMark_PreEventOffsetChanged()
+        void TakePreEventOffset()
         {
             if (this.type == MarkTypes.MotionRecording ||
                 this.type == MarkTypes.VideoLossRecording ||
@@ -94,7 +94,7 @@ namespace Ixdalin.VideoSDK.Timeline
             get
             {
                 if (m_preEventOffset != s_preEventOffset)
-                    TLMark_PreEventOffsetChanged();
+                    TakePreEventOffset();
                 if (m_startOffseNotInit == true)
                 {
                     m_startOffseNotInit = false;
@@ -108,7 +108,7 @@ namespace Ixdalin.VideoSDK.Timeline
             get 
             {
                 if (m_preEventOffset != s_preEventOffset)
-                    TLMark_PreEventOffsetChanged();
+                    TakePreEventOffset();
                 if (m_endOffseNotInit == true)
                 {
                     m_endOffseNotInit = false;
