@@ -18,13 +18,13 @@ namespace Ixdalin.VideoSDK.Timeline
 	{
 		#region helper classes
 
+		TLArea m_tlArea;
+		TLAppearance m_tlAppearance;
+		TLAppearanceProvider m_tlAppearanceProvider;
 		/// <summary>
 		/// Lock shared by appearance updates and OnPaint, so a paint never sees a half-updated
 		/// appearance provider.
 		/// </summary>
-		TLArea m_tlArea;
-		TLAppearance m_tlAppearance;
-		TLAppearanceProvider m_tlAppearanceProvider;
 		private readonly object m_updateAppearanceLock = new object();
 
 		/// <summary>
@@ -106,16 +106,16 @@ namespace Ixdalin.VideoSDK.Timeline
 		/// first unit whose value reaches 1, so this order must stay.
 		/// </summary>
 		private static TLScale.UnitDescription[] m_timeSpanUnits = new TLScale.UnitDescription[]{ //units order from largest to smallest
-																									new UnitDescription((double)1/(double)60/(double)60/(double)24/(double)365, "year"),
-																									new UnitDescription((double)1/(double)60/(double)60/(double)24/(double)30, "months"),
-																									new UnitDescription((double)1/(double)60/(double)60/(double)24/(double)7, "weeks"),
-																									new UnitDescription((double)1/(double)60/(double)60/(double)24, "days"),
-																									new UnitDescription((double)1/(double)60/(double)60, "hours"),
-																									new UnitDescription((double)1/(double)60, "minutes"),
-																									new UnitDescription((double)1, "seconds"),
-																									new UnitDescription((double)1000, "milliseconds"),
-																									new UnitDescription((double)1000 * (double)1000, "microseconds"),
-																									new UnitDescription((double)1000 * (double)1000 * (double)1000, "nanoseconds")
+																									new UnitDescription((double)1/60/60/24/365, "year"),
+																									new UnitDescription((double)1/60/60/24/30, "months"),
+																									new UnitDescription((double)1/60/60/24/7, "weeks"),
+																									new UnitDescription((double)1/60/60/24, "days"),
+																									new UnitDescription((double)1/60/60, "hours"),
+																									new UnitDescription((double)1/60, "minutes"),
+																									new UnitDescription(1, "seconds"),
+																									new UnitDescription(1000, "milliseconds"),
+																									new UnitDescription(1000 * 1000, "microseconds"),
+																									new UnitDescription(1000 * 1000 * 1000, "nanoseconds")
 																								};
 
 		//Allowed zoom steps
@@ -335,7 +335,6 @@ namespace Ixdalin.VideoSDK.Timeline
 		{
 			lock(m_updateAppearanceLock)
 			{ 
-				Graphics g = pe.Graphics;
 				paintRuler(pe);
 				paintPositionIndicator(pe);
 			}
@@ -534,14 +533,14 @@ namespace Ixdalin.VideoSDK.Timeline
 				TLItemCollection colTest = this.m_tlArea.Timelines;
 				for (int i = 0; i < colTest.Count; i++)
 				{
-					TLItem tItem = (TLItem)colTest[i];
+					TLItem tItem = colTest[i];
 					for (int j = 0; j < tItem.lines.Count; j++)
 					{
-						TLMarkCollection tCol = tItem.lines[j].Marks as TLMarkCollection;
+						IMarkCollection tCol = tItem.lines[j].Marks;
 						for (int k = 0; k < tCol.Count; k++)
 						{
 							//only take bookmarks and clipmarks into account
-							TLMark mark = tCol[k] as TLMark;
+							IMark mark = tCol[k];
 							if (mark.Type != MarkTypes.Bookmark && mark.Type != MarkTypes.Clipmark)
 								continue;
 
@@ -617,14 +616,12 @@ namespace Ixdalin.VideoSDK.Timeline
 		//converts the given TimeSpan to a human readable string depending on its unit
 		public string HumanReadableString(TimeSpan t)
 		{
-			string result;
 			double secs = t.TotalSeconds;
 			foreach (UnitDescription desc in m_timeSpanUnits)
 			{
 				if (secs * desc.factor >= 1)
 				{
-					result = String.Format("{0:F0} {1}", secs * desc.factor, desc.name); //F0 = number without exponential format
-					return result;
+					return String.Format("{0:F0} {1}", secs * desc.factor, desc.name); //F0 = number without exponential format
 				}
 			}
 
@@ -812,7 +809,7 @@ namespace Ixdalin.VideoSDK.Timeline
 				this.m_lastMouseEvent = null;
 				// Splits the new span so the time under zoomFocus keeps its x. Example: width 800,
 				// x 200, span 1 h gives 900 s to the left and 2700 s to the right.
-				double zoomFocusRatio = (double)zoomFocus / (double)Width; //Ratio of timebar that is supposed to be left out, relative to screen width.
+				double zoomFocusRatio = (double)zoomFocus / Width; //Ratio of timebar that is supposed to be left out, relative to screen width.
 				double timeDiffLeft = (s_zoomSteps[this.firstIndex].TotalSeconds * zoomFocusRatio);
 				double timeDiffRight = (s_zoomSteps[this.firstIndex].TotalSeconds * (1.0 - zoomFocusRatio));
 				this.Zoom(posMouse.AddSeconds(-1 * timeDiffLeft), posMouse.AddSeconds(timeDiffRight));
@@ -961,11 +958,8 @@ namespace Ixdalin.VideoSDK.Timeline
 						int pixels = toX(value.begin - m_time.begin);
 						m_time = m_time.Add(toTimeSpan(pixels));
 						RECT clientRect = new RECT(ClientRectangle);
-						// Scroll flag for ScrollWindowEx that invalidates the area uncovered by
-						// the scroll.
-						int flags = 0x0002; // SW_INVALIDATE
 						// Scroll the window in a soft way.
-						Api.ScrollWindowEx(Handle, -pixels, 0, clientRect, clientRect, 0, null, flags);
+						Api.ScrollWindowEx(Handle, -pixels, 0, clientRect, clientRect, 0, null, Api.SW_INVALIDATE);
 						if (m_scrollHandler != null)
 						{
 							m_scrollHandler(pixels);
@@ -1276,7 +1270,7 @@ namespace Ixdalin.VideoSDK.Timeline
 			m_time.begin = t;
 			m_time.end = toTime(Width);
 			RECT clientRect = new RECT(ClientRectangle);
-			Api.ScrollWindowEx(Handle, pixels, 0, clientRect, clientRect, 0, null, 0x0002);
+			Api.ScrollWindowEx(Handle, pixels, 0, clientRect, clientRect, 0, null, Api.SW_INVALIDATE);
 			if (m_scrollHandler != null)
 			{
 				m_scrollHandler(pixels);
