@@ -132,7 +132,6 @@ namespace Ixdalin.VideoSDK.Timeline
         private void InitSearch(System.DateTime start, System.DateTime end)
         {
             if (this.dipose) return;
-            DateTime dtStart = DateTime.Now;
             TimeInterval searchinterval = new TimeInterval(start,end);
             TimeInterval searchintervalHopSearch = new TimeInterval(start,end);
 
@@ -158,8 +157,8 @@ namespace Ixdalin.VideoSDK.Timeline
                 for (int t = 0; t < this.lines[l].Tracks.Count; ++t)
                     if ((this.lines[l].Tracks[t] as TLTrack).DatabaseReader.rangeIncluded(searchintervalHopSearch))
                     {
-                        TimeInterval tieXtra = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.Range;
-                        if (tieXtra.Length.TotalSeconds == searchintervalHopSearch.Length.TotalSeconds)
+                        TimeInterval readerRange = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.Range;
+                        if (readerRange.Length.TotalSeconds == searchintervalHopSearch.Length.TotalSeconds)
                             return;
                     }
 
@@ -251,7 +250,7 @@ namespace Ixdalin.VideoSDK.Timeline
             // Milliseconds per pixel column. Example: a one-hour range over 720 pixels gives
             // 3,600,000 / 720 = 5000 ms per column. It must be set before buildCoordinates, which
             // maps every mark through it.
-            xFactor = (double)(end - start) / (double)this.tlArea.Width;
+            xFactor = (double)(end - start) / this.tlArea.Width;
 
             // Every per-column array is rebuilt from scratch on each paint, so the drawing always
             // reflects the current range, width and filters.
@@ -261,12 +260,8 @@ namespace Ixdalin.VideoSDK.Timeline
             int searchPointStart = 0;
             int searchPointEnd   = 0;
 
-            searchPoint      = 0;
-            searchPointStart = 0;
-            searchPointEnd   = 0;
-
             Graphics g = pe.Graphics;
-            Rectangle r = new Rectangle(this.Rect.X,this.Rect.Y,this.Rect.Width,this.Rect.Height);
+            Rectangle r = this.Rect;
             r.Y = this.m_top;
             r.Height = this.tlArea.TLAppearanceProvider.TimelineItemMarginValue;
             g.FillRectangle(this.tlArea.TLAppearanceProvider.TimelineAreaBackGroudBrush,r);
@@ -470,7 +465,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksVideoRecorded;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmVideoRecorded, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmVideoRecorded, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
     
                             #region alarm markers
@@ -479,7 +474,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksMotion;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmMotion, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmMotion, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
     
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.Protected) == MarkTypes.Protected)
@@ -487,7 +482,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksProtected;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmProtected, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmProtected, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
                                 
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.InputAlarmRecording) == MarkTypes.InputAlarmRecording)
@@ -495,7 +490,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksRelay;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmRelay, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmRelay, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
                             
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.NormalRecording) == MarkTypes.NormalRecording)
@@ -503,7 +498,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksSystem;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmSystem, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmSystem, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
                             
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.VideoLossRecording) == MarkTypes.VideoLossRecording)
@@ -511,7 +506,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksVideoLoss;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmVideoLoss, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmVideoLoss, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
     
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.NormalRecording) == MarkTypes.NormalRecording)
@@ -519,7 +514,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksVideoSignal;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmVideoSignal, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmVideoSignal, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
     
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.NormalRecording) == MarkTypes.NormalRecording)
@@ -527,7 +522,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksAudioRecorded;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmAudioRecorded, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmAudioRecorded, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
     
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.InputAlarmRecording) == MarkTypes.InputAlarmRecording)
@@ -535,7 +530,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksContact;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmContact, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmContact, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
                                 
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.NoRecording) == MarkTypes.NoRecording)
@@ -543,7 +538,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksNone;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmNone, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmNone, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
 
                             if ((this.tlArea.TLAppearanceProvider.TimelineSearchFilter & MarkTypes.Offline) == MarkTypes.Offline)
@@ -551,7 +546,7 @@ namespace Ixdalin.VideoSDK.Timeline
                                 IMarkCollection coll = (this.lines[l].Tracks[t] as TLTrack).DatabaseReader.MarksOffline;
                                 if (coll != null)
                                     for (int z = 0; z < coll.Count; ++z)
-                                        insertCoordinates(bmOffline, (coll[z] as TLMark).TimeInterval.StartUTCMsec2000, (coll[z] as TLMark).TimeInterval.EndUTCMsec2000);
+                                        insertCoordinates(bmOffline, coll[z].TimeInterval.StartUTCMsec2000, coll[z].TimeInterval.EndUTCMsec2000);
                             }
                             #endregion
                         }
@@ -574,7 +569,7 @@ namespace Ixdalin.VideoSDK.Timeline
                     {
                         for (int z = 0; z < marks.Count; ++z)
                         {
-                            TLMark mark = marks[z] as TLMark;
+                            IMark mark = marks[z];
                             if(mark!=null)
                             {
                                 // The else-if chain sends each mark to one array only, the first
