@@ -480,9 +480,6 @@ namespace Ixdalin.VideoSDK.Timeline
             DateTime resEndTime = Result.EndTime.UTC;
             DateTime resStartTime = Result.StartTime.UTC;
 
-            resColCount = Result.ColCount;
-            resRowCount = Result.RowCount;
-
             // get all timeline data and save it to the platform's list
             TLMarkCollection marks = getTimelineData(Result, resStartTime, resEndTime, resColCount, resRowCount, array, EventTypeEnum.eteVideoRecorded);
             // Each field is replaced by a new collection rather than changed in place. A caller

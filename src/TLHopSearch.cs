@@ -133,8 +133,7 @@ namespace Ixdalin.VideoSDK.Timeline
                     (m_firstEvent.StartUTCMsec2000Offset < m_posMSec2000Utc || m_lhBackward.NoResults <= 0) &&
                     (m_lastEvent.EndUTCMsec2000Offset > m_posMSec2000Utc || m_lhForward.NoResults <= 0))
                 {
-                    DateTime nowTime = DateTime.Now;
-                    if (nowTime.Ticks - m_lastSearch <= s_minuteTick && !m_ssTimeSliceUpdateFilters)
+                    if (DateTime.Now.Ticks - m_lastSearch <= s_minuteTick && !m_ssTimeSliceUpdateFilters)
                         return;
                 }
 
@@ -148,12 +147,10 @@ namespace Ixdalin.VideoSDK.Timeline
         {
             get
             {
-                Dictionary<object, TLMarkCollection> res;
                 // Locks on the current dictionary object, so a getter that runs while the setter
                 // swaps in a new object can hold a different lock from the setter.
                 lock (m_hopBufferSorted)
-                    res = m_hopBufferSorted;
-                return res;
+                    return m_hopBufferSorted;
             }
             set
             {
@@ -184,12 +181,8 @@ namespace Ixdalin.VideoSDK.Timeline
         {
             get 
             {
-                TLMarkCollection res;
-
                 lock (m_hopBuffer) 
-                    res = m_hopBuffer;
-
-                return res;
+                    return m_hopBuffer;
             }
             set 
             {

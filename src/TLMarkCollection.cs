@@ -37,14 +37,11 @@ namespace Ixdalin.VideoSDK.Timeline
                 if (list == null)
                     return null;
 
-                TLMark b = null;
-                
                 lock (list) 
                 {
                     // The as-cast returns null for an element that is not a TLMark.
-                    b = list[index] as TLMark; 
+                    return list[index] as TLMark; 
                 }
-                return b; 
             }
             set
             {
@@ -127,14 +124,10 @@ namespace Ixdalin.VideoSDK.Timeline
         }
         public int IndexOf(IMark mark)
         {
-            int value = -1;
-
             lock (list)
             {
-                value = list.IndexOf(mark);
+                return list.IndexOf(mark);
             }
-
-            return value;
         }
         public bool IsSynchronized
         {
@@ -144,13 +137,10 @@ namespace Ixdalin.VideoSDK.Timeline
         {
             get 
             {
-                int count = 0;
-
                 lock (list)
                 {
-                    count = list.Count;
+                    return list.Count;
                 }
-                return count; 
             }
         }
         public void CopyTo(Array array, int index)
