@@ -633,7 +633,7 @@ namespace Ixdalin.VideoSDK.Timeline
 		/// Returns the highest index whose span is still longer than t, which is the shortest span
 		/// above t. Example: 3 h gives index 8 (4 h). It returns 0 if no span is longer.
 		/// </summary>
-		private int nextGreaterTickStepIndex(TimeSpan t)
+		private int nextGreaterZoomStepIndex(TimeSpan t)
 		{
 			for (int i = s_zoomSteps.Length - 1; i >= 0; i--)
 			{
@@ -649,7 +649,7 @@ namespace Ixdalin.VideoSDK.Timeline
 		/// Returns the first index whose span is shorter than t, which is the longest span below t.
 		/// Example: 3 h gives index 9 (2 h). If none is shorter, it returns the last index.
 		/// </summary>
-		private int nextMinorTickStepIndex(TimeSpan t)
+		private int nextMinorZoomStepIndex(TimeSpan t)
 		{
 			for (int i = 0; i < s_zoomSteps.Length; i++)
 			{
@@ -773,7 +773,7 @@ namespace Ixdalin.VideoSDK.Timeline
 					//else we will skip an entire step until the zoom factor really rolls around to the next size if we always zoom to "the next right" size - which is diametrical to "scroll down = zoom in"
 					if (!(this.hasFirstIndex))
 					{
-						this.firstIndex = nextGreaterTickStepIndex(Range.Length);
+						this.firstIndex = nextGreaterZoomStepIndex(Range.Length);
 						this.hasFirstIndex = true;
 						//if we have been here before, increase by 1: fix if same - index size as first zoom step - skipping "one more step" until recognizing the transition to the next rougher step size.
 						if (this.firstIndex < (s_zoomSteps.Length - 1))
@@ -792,7 +792,7 @@ namespace Ixdalin.VideoSDK.Timeline
 					if (!(this.hasFirstIndex))
 					{
 						//give nearest index better to less deep zoom index, bug fix for skipping a zoom step
-						this.firstIndex = nextMinorTickStepIndex(Range.Length);
+						this.firstIndex = nextMinorZoomStepIndex(Range.Length);
 						this.hasFirstIndex = true;
 						//if we have been here before, decrease by 1: fix if same - index size as last zoom step
 						if (this.firstIndex > 0)
@@ -829,7 +829,7 @@ namespace Ixdalin.VideoSDK.Timeline
 			if (!(this.hasFirstIndex))
 			{
 				//give nearest index better to less deep zoom index, bug fix for skipping a zoom step
-				this.firstIndex = nextMinorTickStepIndex(Range.Length);
+				this.firstIndex = nextMinorZoomStepIndex(Range.Length);
 				this.hasFirstIndex = true;
 				//if we have been here before, decrease by 1: fix if same - index size as last zoom step
 				if (this.firstIndex > 0)
@@ -852,7 +852,7 @@ namespace Ixdalin.VideoSDK.Timeline
 			if (!(this.hasFirstIndex))
 			{
 				//give nearest index better to less deep zoom index, bug fix for skipping a zoom step
-				this.firstIndex = nextGreaterTickStepIndex(Range.Length);
+				this.firstIndex = nextGreaterZoomStepIndex(Range.Length);
 				this.hasFirstIndex = true;
 				//if we have been here before, increase by 1: fix if same - index size as first zoom step
 				if (this.firstIndex < (s_zoomSteps.Length - 1))
