@@ -12,7 +12,7 @@ namespace Ixdalin.VideoSDK.Timeline
         /// 600,000,000 ticks, one minute; the shortest gap between two searches while the current
         /// window still covers the position.
         /// </summary>
-        static long s_minuteTick = TimeSpan.TicksPerSecond * 60;
+        static long s_minuteTick = TimeSpan.TicksPerMinute;
         static int s_numEvents = 75;//колиество маркеров для поиска на таймлайне
 
         public delegate void HopSearchFinishedEvent();
